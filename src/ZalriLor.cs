@@ -39,7 +39,7 @@ namespace ZalriLor
 
 		private string PORT_KEYNAME = "Port";
 
-		private string PROTOCAL_KEYNAME = "";
+		private string PROTOCAL_KEYNAME = "Protocal";
 
 		private string SERVICE_NAME = "ZalriLor";
 
