@@ -133,8 +133,6 @@ namespace ZalriLor
 		public ZalriLor()
 		{
 			InitializeComponent();
-
-			StartDTS();
 		}
 
 		#endregion
