@@ -105,7 +105,7 @@ namespace ZalriLor.Tests
 
 		public static bool WaitUntil(Func<bool> condition)
 		{
-			for (int i = 0; i < 200 && !condition(); i++)
+			for (DateTime end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !condition(); )
 				Thread.Sleep(100);
 			return condition();
 		}
