@@ -4,6 +4,7 @@ namespace ZalriLor.Tests
 	using System;
 	using System.Data;
 	using System.IO;
+	using System.Text.RegularExpressions;
 	using System.Threading;
 	using Xunit;
 
@@ -44,7 +45,7 @@ namespace ZalriLor.Tests
 				Assert.Equal("S001", saleBill.Tables[0].Rows[0]["No_SaleBill"]);
 				Assert.Equal(2.5m, saleBill.Tables[1].Rows[0]["Quantity_SaleBillProduct"]);
 				Assert.True(shop.StopService());
-				Assert.Contains("ZalriLor.OnStart", shop.EventLog);
+				Assert.Equal(1, Regex.Matches(shop.EventLog, "ZalriLor.OnStart").Count);
 			}
 		}
 
