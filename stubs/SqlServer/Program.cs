@@ -110,8 +110,9 @@ namespace ZalriLor.Stubs
 					Send();
 				}
 			}
-			catch (IOException)
+			catch (Exception)
 			{
+				// The client left, or sent what this stand-in does not take: that session ends.
 			}
 			_Connection.Dispose();
 		}
@@ -148,14 +149,15 @@ namespace ZalriLor.Stubs
 		{
 			byte[] reply = _Reply.ToArray();
 			_Reply.SetLength(0);
-			for (int start = 0, id = 1; start < reply.Length || start == 0; start += 4088, id++)
+			int start = 0, length;
+			for (byte id = 1; ; start += length, id++)
 			{
-				int length = Math.Min(4088, reply.Length - start);
-				bool last = start + length >= reply.Length;
-				_Stream.Write(new byte[] { 0x04, (byte)(last ? 0x01 : 0x00), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)id, 0 }, 0, 8);
+				length = Math.Min(4088, reply.Length - start);
+				bool last = start + length == reply.Length;
+				_Stream.Write(new byte[] { 0x04, (byte)(last ? 0x01 : 0x00), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, id, 0 }, 0, 8);
 				_Stream.Write(reply, start, length);
 				if (last)
-					break;
+					return;
 			}
 		}
 
@@ -169,15 +171,15 @@ namespace ZalriLor.Stubs
 
 		private void Transaction(int request)
 		{
-			byte[] descriptor = BitConverter.GetBytes(1L);
+			// Begin gives the new descriptor; commit and rollback give the old one.
+			byte[] descriptor = { 0x08, 1, 0, 0, 0, 0, 0, 0, 0 };
 			Command(request == 5 ? "BEGIN IMMEDIATE" : request == 7 ? "COMMIT" : "ROLLBACK").ExecuteNonQuery();
 			_Writer.Write(new byte[] { 0xE3, 0x0B, 0x00, (byte)(request == 5 ? 8 : request == 7 ? 9 : 10) });
-			_Writer.Write((byte)(request == 5 ? 8 : 0));
-			if (request == 5)
-				_Writer.Write(descriptor);
-			_Writer.Write((byte)(request == 5 ? 0 : 8));
 			if (request != 5)
-				_Writer.Write(descriptor);
+				_Writer.Write((byte)0);
+			_Writer.Write(descriptor);
+			if (request == 5)
+				_Writer.Write((byte)0);
 			Done(0, 0, 0);
 		}
 
