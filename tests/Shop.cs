@@ -130,6 +130,7 @@ namespace ZalriLor.Tests
 				if (process != null && !process.HasExited)
 					process.Kill();
 			}
+			Directory.Delete(Folder, true);
 		}
 	}
 }
