@@ -57,7 +57,11 @@ namespace ZalriLor.Tests
 
 		public void StartService()
 		{
-			_Service = Start("mono-service", "--no-daemon -l:" + Folder + "/ZalriLor.lock " + _Root + "/src/bin/ZalriLor.exe");
+			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Folder + "/ZalriLor.lock " + _Root + "/src/bin/ZalriLor.exe") { UseShellExecute = false, WorkingDirectory = Folder };
+			start.EnvironmentVariables["LD_PRELOAD"] = _Root + "/stubs/win32/bin/libADVAPI32.DLL.so";
+			start.EnvironmentVariables["LD_LIBRARY_PATH"] = _Root + "/stubs/win32/bin";
+			start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Folder + "/eventlog";
+			_Service = Process.Start(start);
 		}
 
 		/// <summary>
@@ -112,15 +116,7 @@ namespace ZalriLor.Tests
 
 		private Process Start(string program, string arguments)
 		{
-			ProcessStartInfo start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = _Root };
-			if (program == "mono-service")
-			{
-				start.WorkingDirectory = Folder;
-				start.EnvironmentVariables["LD_PRELOAD"] = _Root + "/stubs/win32/bin/libADVAPI32.DLL.so";
-				start.EnvironmentVariables["LD_LIBRARY_PATH"] = _Root + "/stubs/win32/bin";
-				start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Folder + "/eventlog";
-			}
-			return Process.Start(start);
+			return Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = _Root });
 		}
 
 		public void Dispose()
