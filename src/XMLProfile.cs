@@ -28,49 +28,56 @@ namespace ZalriLor
 
             if (File.Exists(FileName))
             {
-                StreamReader sr = new StreamReader(FileName);
-                XmlTextReader xmlReader = new XmlTextReader(sr);
+                // WriteFile writes the sections side by side at the top level, so the file is read as
+                // a fragment, which may hold several top-level elements.
+                XmlTextReader xmlReader = new XmlTextReader(File.OpenRead(FileName), XmlNodeType.Element, null);
                 // A null resolver keeps the reader from fetching external DTDs or entities.
                 xmlReader.XmlResolver = null;
                 xmlReader.WhitespaceHandling = WhitespaceHandling.None;
                 Hashtable htKeyValue = null;
                 string Key;
 
-                while (xmlReader.Read())
+                try
                 {
-                    switch (xmlReader.NodeType)
+                    while (xmlReader.Read())
                     {
-                        case XmlNodeType.Element:
-                            if (xmlReader.Depth == 0)
-                            {
-                                // Top-level elements are section names; a section name already
-                                // loaded does not get a new table.
-                                if (!htSection.ContainsKey(xmlReader.Name))
+                        switch (xmlReader.NodeType)
+                        {
+                            case XmlNodeType.Element:
+                                if (xmlReader.Depth == 0)
                                 {
-                                    htKeyValue = new Hashtable();
-                                    htSection.Add(xmlReader.Name, htKeyValue);
+                                    // Top-level elements are section names; a section name already
+                                    // loaded does not get a new table.
+                                    if (!htSection.ContainsKey(xmlReader.Name))
+                                    {
+                                        htKeyValue = new Hashtable();
+                                        htSection.Add(xmlReader.Name, htKeyValue);
+                                    }
                                 }
-                            }
-                            else if (xmlReader.Depth == 1)
-                            {
-                                // Within a section the first occurrence of a key wins and later
-                                // duplicates are skipped.
-                                if (!htKeyValue.ContainsKey(xmlReader.Name))
+                                else if (xmlReader.Depth == 1)
                                 {
-                                    Key = xmlReader.Name;
-                                    // Each key is an element one level below its section, and its
-                                    // value comes from the "value" attribute.
-                                    xmlReader.MoveToAttribute(VALUE_KEYNAME);
-                                    xmlReader.ReadAttributeValue();
-                                    htKeyValue.Add(Key, xmlReader.Value);
+                                    // Within a section the first occurrence of a key wins and later
+                                    // duplicates are skipped.
+                                    if (!htKeyValue.ContainsKey(xmlReader.Name))
+                                    {
+                                        Key = xmlReader.Name;
+                                        // Each key is an element one level below its section, and its
+                                        // value comes from the "value" attribute.
+                                        xmlReader.MoveToAttribute(VALUE_KEYNAME);
+                                        xmlReader.ReadAttributeValue();
+                                        htKeyValue.Add(Key, xmlReader.Value);
+                                    }
                                 }
-                            }
-                            break;
-                        case XmlNodeType.EndElement:
-                            break;
+                                break;
+                            case XmlNodeType.EndElement:
+                                break;
+                        }
                     }
                 }
-                xmlReader.Close();
+                finally
+                {
+                    xmlReader.Close();
+                }
             }
         }
 

@@ -18,11 +18,13 @@ namespace ZalriLor.Tests
 
 			profile.WriteProfileString("Section", "Key", "changed");
 			profile.WriteProfileString("Section", "Added", "added");
+			profile.WriteProfileString("Second", "Key", "second");
 			profile.WriteFile(file);
 			XMLProfile written = new XMLProfile();
 			written.ReadFile(file);
 			Assert.Equal("changed", written.GetProfileString("Section", "Key", null));
 			Assert.Equal("added", written.GetProfileString("Section", "Added", null));
+			Assert.Equal("second", written.GetProfileString("Second", "Key", null));
 
 			written.ReadFile(file + ".missing");
 			Assert.Null(written.GetProfileString("Section", "Key", null));
