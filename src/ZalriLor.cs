@@ -194,8 +194,8 @@ namespace ZalriLor
 			pathName = pathName.Remove(pathName.LastIndexOf("\\") + 1);
 
 			xmlProfile.ReadFile(pathName + this.PROFILENAME);
-			_ReadInterval = System.Convert.ToInt16(xmlProfile.GetProfileString(this.SECTIONNAME, this.READINTERVAL_KEYNAME, _ReadInterval.ToString()));
-			_MaxRecordOnceRead = System.Convert.ToInt16(xmlProfile.GetProfileString(this.SECTIONNAME, this.MAXRECORDONCEREAD_KEYNAME, _MaxRecordOnceRead.ToString()));
+			_ReadInterval = System.Convert.ToInt32(xmlProfile.GetProfileString(this.SECTIONNAME, this.READINTERVAL_KEYNAME, _ReadInterval.ToString()));
+			_MaxRecordOnceRead = System.Convert.ToInt32(xmlProfile.GetProfileString(this.SECTIONNAME, this.MAXRECORDONCEREAD_KEYNAME, _MaxRecordOnceRead.ToString()));
 			_SqlConnectString = xmlProfile.GetProfileString(this.SECTIONNAME, this.SQLCONNECTSTRING_KEYNAME, "");
 			_ServerName = xmlProfile.GetProfileString(this.SECTIONNAME, this.SERVERNAME_KEYNAME, "");
 			_Port = xmlProfile.GetProfileString(this.SECTIONNAME, this.PORT_KEYNAME, "");

@@ -93,6 +93,17 @@ namespace ZalriLor.Tests
 			}
 		}
 
+		[Fact]
+		public void StartsWithAReadIntervalOfAMinute()
+		{
+			using (Shop shop = new Shop(RequestProtocal.Tcp, 60000))
+			{
+				shop.StartService();
+
+				Assert.True(Shop.WaitUntil(() => Directory.Exists(Path.Combine(shop.Folder, "eventlog")) && shop.EventLog.Contains("ZalriLor.OnStart")));
+			}
+		}
+
 		private static DataSet Read(Shop shop, string name)
 		{
 			DataSet dataSet = new DataSet();

@@ -29,14 +29,14 @@ namespace ZalriLor.Tests
 
 		public string Folder = Path.Combine(Path.GetTempPath(), "ZalriLor." + Guid.NewGuid());
 
-		public Shop(RequestProtocal Protocal)
+		public Shop(RequestProtocal Protocal, int ReadInterval = 300)
 		{
 			_Port = 14300 + 10 * Interlocked.Increment(ref _Runs);
 			Directory.CreateDirectory(Folder);
 			File.WriteAllText(Path.Combine(Folder, "orders.xml"), "<Orders />");
 			XMLProfile profile = new XMLProfile();
 			profile.ReadFile(Path.Combine(_Root, "src/bin/ZalriLor.Config"));
-			profile.WriteProfileString("ZalriLorConfigure", "ReadInterval", "300");
+			profile.WriteProfileString("ZalriLorConfigure", "ReadInterval", ReadInterval.ToString());
 			profile.WriteProfileString("ZalriLorConfigure", "SqlConnectString", ConnectString);
 			profile.WriteProfileString("ZalriLorConfigure", "Port", (_Port + (int)Protocal).ToString());
 			profile.WriteProfileString("ZalriLorConfigure", "Protocal", ((int)Protocal).ToString());
