@@ -206,9 +206,14 @@ namespace ZalriLor
 		{
 			XMLProfile xmlProfile = new XMLProfile();
 
-			xmlProfile.ReadFile(PROFILENAME);
+			StringBuilder path = new StringBuilder(256);
+			GetModuleFileName(0, path, path.Capacity);
+			string pathName = System.Convert.ToString(path);
+			pathName = pathName.Remove(pathName.LastIndexOf("\\") + 1);
 
-			xmlProfile.WriteFile(PROFILENAME);
+			xmlProfile.ReadFile(pathName + PROFILENAME);
+
+			xmlProfile.WriteFile(pathName + PROFILENAME);
 		}
 
 		private void StartDTS()
