@@ -199,7 +199,7 @@ namespace ZalriLor
 			_SqlConnectString = xmlProfile.GetProfileString(this.SECTIONNAME, this.SQLCONNECTSTRING_KEYNAME, "");
 			_ServerName = xmlProfile.GetProfileString(this.SECTIONNAME, this.SERVERNAME_KEYNAME, "");
 			_Port = xmlProfile.GetProfileString(this.SECTIONNAME, this.PORT_KEYNAME, "");
-			_Protocal = (RequestProtocal)System.Convert.ToInt16(xmlProfile.GetProfileString(this.SECTIONNAME, PROTOCAL_KEYNAME, "1"));
+			_Protocal = (RequestProtocal)System.Convert.ToInt16(xmlProfile.GetProfileString(this.SECTIONNAME, PROTOCAL_KEYNAME, ((int)RequestProtocal.Tcp).ToString()));
 		}
 
 		private void WriteConfigFile()
