@@ -12,7 +12,7 @@ namespace ZalriLor.Tests
 	#endregion
 
 	/// <summary>
-	/// ZalriLor's jobs, run as its users run it; the tests run one after another.
+	/// What ZalriLor does, run as its users run it; the tests run one after another.
 	/// </summary>
 	public class ServiceTest
 	{
